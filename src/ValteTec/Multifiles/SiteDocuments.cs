@@ -31,7 +31,7 @@ public sealed class SiteDocuments:IDocuments {
         throw new IOException(status switch{
             System.Net.HttpStatusCode.Unauthorized=>"Connexion refusée : vérifiez le compte et son mot de passe Multifiles (Outils → RENRODOR Multifiles).",
             System.Net.HttpStatusCode.Forbidden=>"Accès refusé : compte administrateur et licence Multifiles active nécessaires.",
-            System.Net.HttpStatusCode.TooManyRequests=>"Trop de tentatives : réessayez dans 15 minutes.",
+            (System.Net.HttpStatusCode)429=>"Trop de tentatives : réessayez dans 15 minutes.",
             System.Net.HttpStatusCode.NotFound=>"Mettez à jour le plugin Multifiles du site pour connecter cette application.",
             _=>"Le site a refusé la demande (HTTP "+((int)status)+")."});}
         return response;

@@ -13,8 +13,7 @@ $path=$index['files'][$in['entry']]['path']??fail('Document absent de l’index 
 $vault=(string)@file_get_contents($in['vault']);if($in['named'])$vault=substr($vault,8);
 try{$key=sodium_crypto_pwhash(SODIUM_CRYPTO_SECRETBOX_KEYBYTES,$in['password'],substr($vault,0,SODIUM_CRYPTO_PWHASH_SALTBYTES),
     SODIUM_CRYPTO_PWHASH_OPSLIMIT_INTERACTIVE,SODIUM_CRYPTO_PWHASH_MEMLIMIT_INTERACTIVE,SODIUM_CRYPTO_PWHASH_ALG_ARGON2ID13);
-}catch(SodiumException $e){$key=str_repeat("\0",SODIUM_CRYPTO_SECRETBOX_KEYBYTES);}
-$master=open(substr($vault,SODIUM_CRYPTO_PWHASH_SALTBYTES),$key);
+    $master=open(substr($vault,SODIUM_CRYPTO_PWHASH_SALTBYTES),$key);}catch(SodiumException $e){$master=false;}
 if($master===false||strlen($master)!==SODIUM_CRYPTO_SECRETBOX_KEYBYTES)fail('Mot de passe incorrect ou coffre endommagé.');
 $plain=open((string)@file_get_contents($in['source'].'/'.$path),$master);
 if($plain===false)fail('Document endommagé dans la sauvegarde.');

@@ -22,8 +22,7 @@ public sealed record Document(
     /// dash.
     /// </summary>
     private static string FormatDate(long value){try{
-        DateTimeOffset offset=DateTimeOffset.FromUnixTimeSeconds(value);
-        DateTime local=offset.LocalDateTime;return local.ToString("dd/MM/yyyy HH:mm");
+        return DateTimeOffset.FromUnixTimeSeconds(value).LocalDateTime.ToString("dd/MM/yyyy HH:mm");
     }catch{return "—";}}
     public static Document Parse(JsonElement element){
         if(!Regex.IsMatch(Text(element,"id"),"\\A[a-f0-9]{32}\\z"))

@@ -26,8 +26,8 @@ public sealed class BackupDocuments(string source,string vault,string password):
     }
     public async Task Export(Document file,string destination){
         RejectLinks(source);RejectLinks(destination);
-        using(var entry=JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(source,"index.json")))){
-        var path=Document.Text(entry.RootElement.GetProperty("files").GetProperty(file.Id),"path");
+        using(var index=JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(source,"index.json")))){
+        var path=Document.Text(index.RootElement.GetProperty("files").GetProperty(file.Id),"path");
         // Five segments of letters, digits, underscore or dash, then the id file; no segment can
         // hold a dot, so the path cannot leave source.
         if(!Regex.IsMatch(path,"\\A(?:[a-zA-Z0-9_-]{1,100}/){5}[a-f0-9]{32}\\.mfenc\\z"))
